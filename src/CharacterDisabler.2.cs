@@ -336,7 +336,7 @@ namespace Zennolia.CharacterDisabler
         {
             CloseMenu();
             DisposeIcons();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             if (Instance == this) Instance = null;
         }
 
