@@ -168,8 +168,9 @@ public class Foyer : MonoBehaviour
     {
         if (!CurrentChoices.Contains(picked)) yield break;
         GameManager.Instance.PrimaryPlayer = PlayerController.Create(picked.CharacterPrefabPath);
-        foreach (FoyerCharacterSelectFlag flag in SceneFlags()) flag.OnSelectedCharacterCallback(GameManager.Instance.PrimaryPlayer);
-        CurrentChoices = SetUpCharacterCallbacks(SceneFlags());
+        List<FoyerCharacterSelectFlag> flags = SceneFlags();
+        foreach (FoyerCharacterSelectFlag flag in flags) flag.OnSelectedCharacterCallback(GameManager.Instance.PrimaryPlayer);
+        CurrentChoices = SetUpCharacterCallbacks(flags);
     }
 
     private static List<FoyerCharacterSelectFlag> SceneFlags() { return Resources.FindObjectsOfTypeAll<FoyerCharacterSelectFlag>().ToList(); }
